@@ -347,42 +347,42 @@ namespace CCCSV2XML
                 }
 
                 // エラーログディレクトリの確保
-                if (arg_user_output_dir == "") UserOutputXMLFilesDir = Directory.GetCurrentDirectory() + @"\" + UserOutputXMLFilesDir;
+                if (arg_user_output_dir == "") UserOutputXMLFilesDir = Path.Combine(Directory.GetCurrentDirectory(), UserOutputXMLFilesDir);
                 else UserOutputXMLFilesDir = arg_user_output_dir;
 
                 // The output directory and its HcCC and Log subdirectories are created if missing,
                 // before the input checks. A run that then fails on input still leaves them
                 // behind.
                 if (!wNetUse.DirectoryExists(UserOutputXMLFilesDir)) Directory.CreateDirectory(UserOutputXMLFilesDir);
-                if (!wNetUse.DirectoryExists(UserOutputXMLFilesDir + "\\" + SubDirCC)) Directory.CreateDirectory(UserOutputXMLFilesDir + "\\" + SubDirCC);
-                if (!wNetUse.DirectoryExists(UserOutputXMLFilesDir + "\\" + SubDirLog)) Directory.CreateDirectory(UserOutputXMLFilesDir + "\\" + SubDirLog);
+                if (!wNetUse.DirectoryExists(Path.Combine(UserOutputXMLFilesDir, SubDirCC))) Directory.CreateDirectory(Path.Combine(UserOutputXMLFilesDir, SubDirCC));
+                if (!wNetUse.DirectoryExists(Path.Combine(UserOutputXMLFilesDir, SubDirLog))) Directory.CreateDirectory(Path.Combine(UserOutputXMLFilesDir, SubDirLog));
 
                 // The default system definition directory is resolved against the executable's
                 // folder; the other defaults use the current directory.
-                if (arg_user_define_dir == "") SystemArrangeInstructorFilesDir = Application.StartupPath + @"\" + SystemArrangeInstructorFilesDir;
+                if (arg_user_define_dir == "") SystemArrangeInstructorFilesDir = Path.Combine(Application.StartupPath, SystemArrangeInstructorFilesDir);
                 else SystemArrangeInstructorFilesDir = arg_user_define_dir;
                 if (!wNetUse.DirectoryExists(SystemArrangeInstructorFilesDir))
                 {
                     throw new Exception("システム定義情報が存在すべき" + SystemArrangeInstructorFilesDir + " ディレクトリが存在しません.");
                 }
 
-                if (arg_user_input_dir == "") UserInputCSVFilesDir = Directory.GetCurrentDirectory() + @"\" + UserInputCSVFilesDir;
+                if (arg_user_input_dir == "") UserInputCSVFilesDir = Path.Combine(Directory.GetCurrentDirectory(), UserInputCSVFilesDir);
                 else UserInputCSVFilesDir = arg_user_input_dir;
-                if (arg_user_data_dir == "") UserArrangeInstructorFilesDir = Directory.GetCurrentDirectory() + @"\" + UserArrangeInstructorFilesDir;
+                if (arg_user_data_dir == "") UserArrangeInstructorFilesDir = Path.Combine(Directory.GetCurrentDirectory(), UserArrangeInstructorFilesDir);
                 else UserArrangeInstructorFilesDir = arg_user_data_dir;
 
                 for (int j = 0; j < nFN; j++)
                 {
-                    if (!File.Exists(UserInputCSVFilesDir + "\\" + tarFilenames[j]))
+                    if (!File.Exists(Path.Combine(UserInputCSVFilesDir, tarFilenames[j])))
                     {
-                        throw new Exception("-f で指定した" + UserInputCSVFilesDir + "\\" + tarFilenames[j] + "が存在しません");
+                        throw new Exception("-f で指定した" + Path.Combine(UserInputCSVFilesDir, tarFilenames[j]) + "が存在しません");
                     }
                 }
                 // The message names -v, but the file comes from -c, or from the default, inside
                 // the user definition directory.
-                if (!File.Exists(UserArrangeInstructorFilesDir + "\\" + arg_configXDTFile))
+                if (!File.Exists(Path.Combine(UserArrangeInstructorFilesDir, arg_configXDTFile)))
                 {
-                    throw new Exception("-v で指定した" + UserArrangeInstructorFilesDir + "\\" + arg_configXDTFile + "が存在しません");
+                    throw new Exception("-v で指定した" + Path.Combine(UserArrangeInstructorFilesDir, arg_configXDTFile) + "が存在しません");
                 }
 
                 Csv2xmlDefTable myCsv2xmlDefTable;
@@ -390,7 +390,7 @@ namespace CCCSV2XML
                 {
                     myCsv2xmlDefTable = new Csv2xmlDefTable();
 
-                    myCsv2xmlDefTable.Load(UserArrangeInstructorFilesDir + "\\" + arg_configXDTFile);
+                    myCsv2xmlDefTable.Load(Path.Combine(UserArrangeInstructorFilesDir, arg_configXDTFile));
                 }
                 catch (Exception e)
                 {
@@ -401,9 +401,7 @@ namespace CCCSV2XML
                 // declares; on a mismatch only a message is shown and nothing is converted.
                 if (nFN == myCsv2xmlDefTable.GetNumberFiles())
                 {
-                    // The raw argument values are passed here, so they may be empty strings, while
-                    // the resolved directory variables are used elsewhere.
-                    mMDBTable = new MDBTable(arg_user_output_dir, myCsv2xmlDefTable, arg_user_input_dir, tarFilenames, skipLinesAtTLFilenames);
+                    mMDBTable = new MDBTable(UserOutputXMLFilesDir, myCsv2xmlDefTable, UserInputCSVFilesDir, tarFilenames, skipLinesAtTLFilenames);
 
                     try
                     {
@@ -437,7 +435,7 @@ namespace CCCSV2XML
 
                         // Both log names include the MDB file name from mMDBTable, so logs from
                         // different runs do not overwrite each other.
-                        ErrorLogHandler.Open(UserOutputXMLFilesDir + "\\" + SubDirLog + "\\CC_EWLog_" + mMDBTable.GetMDBFilename() + ".txt");
+                        ErrorLogHandler.Open(Path.Combine(UserOutputXMLFilesDir, SubDirLog, "CC_EWLog_" + mMDBTable.GetMDBFilename() + ".txt"));
                         allfileconvert.SetLog("CC_PLog_" + mMDBTable.GetMDBFilename() + ".txt");
 
                         try
@@ -462,11 +460,11 @@ namespace CCCSV2XML
                     }
                     if (executemode == 1)
                     {
-                        Console.WriteLine("終了: 出力ファイル総数 = " + recentOutfileNum.ToString() + " （うちエラーのある出力ファイ数 = " + recentErrorOutfileNum.ToString() + "）");
+                        Console.WriteLine("終了: 出力ファイル総数 = " + recentOutfileNum.ToString() + " （うちエラーのある出力ファイ数 = " + recentErrorOutfileNum.ToString() + "）" + RecentMessage);
                     }
                     else if (executemode == 2)
                     {
-                        MessageBox.Show("終了: 出力ファイル総数 = " + recentOutfileNum.ToString() + " （うちエラーのある出力ファイ数 = " + recentErrorOutfileNum.ToString() + "）", "終了", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        MessageBox.Show("終了: 出力ファイル総数 = " + recentOutfileNum.ToString() + " （うちエラーのある出力ファイ数 = " + recentErrorOutfileNum.ToString() + "）" + RecentMessage, "終了", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
                 }
                 else if (executemode == 1)

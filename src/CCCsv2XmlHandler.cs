@@ -55,7 +55,7 @@ namespace CCCSV2XML
             _systemEnvDirectoryPath = systemEnvDir;
             _userOutputDirectoryPath = userDataDir;
             _userDefinitionPath = userDefinitionPath;
-            _logFilePath = _userOutputDirectoryPath + "\\log.txt";
+            _logFilePath = Path.Combine(_userOutputDirectoryPath, "log.txt");
             _CDAErrorLevelManager = new CDAErrorLevelManager();
             _CDAErrorLevelManager.Set(eol);
             _savedFilesCounter = 0;
@@ -141,7 +141,7 @@ namespace CCCSV2XML
 
         public void SetLog(string filename)
         {
-            _logFilePath = _userOutputDirectoryPath + "\\" + filename;
+            _logFilePath = Path.Combine(_userOutputDirectoryPath, filename);
         }
 
         /// <summary>
@@ -176,7 +176,7 @@ namespace CCCSV2XML
                 {
                     // The template file name is fixed. It must exist in the system environment
                     // directory.
-                    cdaHandler = new HcCDAHandler(_systemEnvDirectoryPath + "\\CCV08_template-2018.xml");
+                    cdaHandler = new HcCDAHandler(Path.Combine(_systemEnvDirectoryPath, "CCV08_template-2018.xml"));
 
                 }
                 catch (Exception ex)
@@ -457,7 +457,7 @@ namespace CCCSV2XML
                                 if (XmlDocument != null)
                                 {
                                     //  XMLファイルの出力
-                                    cdaHandler.write(_userOutputDirectoryPath + "\\HcCC\\" + outFile, "", _CDAErrorLevelManager.Get());
+                                    cdaHandler.write(Path.Combine(_userOutputDirectoryPath, "HcCC", outFile), "", _CDAErrorLevelManager.Get());
                                 }
 
                                 // A document with errors is kept only at the ERROR_AND output
