@@ -73,25 +73,27 @@ namespace generateHcCC
         {
             string tag = _defTable.GetFileTags()[file];
             List<string> columns = new List<string>();
-            List<int> keyColumns = new List<int>();
+            // The CSV field that each table column takes: the fields in order, then the key ones.
+            List<int> fieldOfColumn = new List<int>();
             StringBuilder create = new StringBuilder("CREATE TABLE [" + tag + "] (");
             foreach (DataRow row in _defTable.GetCSVDefTable().Rows)
             {
                 if (Csv2xmlDefTable.GetFileNumber(row) != file) continue;
+                fieldOfColumn.Add(columns.Count);
                 columns.Add((string)row["項目名"]);
                 create.Append("[" + row["項目名"] + "] TEXT, ");
             }
-            foreach (DataRow row in _defTable.GetCSVDefTable().Rows)
+            string[,] fileKey = _defTable.GetFileKey();
+            for (int key = 1; key <= _defTable.GetNumberKeys(); key++)
             {
-                int key = Csv2xmlDefTable.GetKeyNumber(row);
-                if (Csv2xmlDefTable.GetFileNumber(row) != file || key == 0) continue;
-                keyColumns.Add(columns.IndexOf((string)row["項目名"]));
+                if (fileKey[key, file] == null) continue;
+                fieldOfColumn.Add(columns.IndexOf(fileKey[key, file]));
                 create.Append("[KEY" + key + "_" + file + "] TEXT, ");
             }
             create.Length -= 2;
             new OleDbCommand(create.Append(")").ToString(), connection).ExecuteNonQuery();
 
-            string insert = "INSERT INTO [" + tag + "] VALUES (" + string.Join(", ", Enumerable.Repeat("?", columns.Count + keyColumns.Count)) + ")";
+            string insert = "INSERT INTO [" + tag + "] VALUES (" + string.Join(", ", Enumerable.Repeat("?", fieldOfColumn.Count)) + ")";
             string path = Path.Combine(_inputDir, _fileNames[file - 1]);
             using (TextFieldParser parser = new TextFieldParser(path, Encoding.Default))
             {
@@ -109,13 +111,9 @@ namespace generateHcCC
                         throw new Exception(_fileNames[file - 1] + " の " + lineNumber + " 行目の項目数 " + fields.Length + " が変換定義の項目数 " + columns.Count + " より少ない");
                     }
                     OleDbCommand command = new OleDbCommand(insert, connection);
-                    for (int c = 0; c < columns.Count; c++)
+                    foreach (int field in fieldOfColumn)
                     {
-                        command.Parameters.AddWithValue("?", fields[c]);
-                    }
-                    foreach (int c in keyColumns)
-                    {
-                        command.Parameters.AddWithValue("?", fields[c]);
+                        command.Parameters.AddWithValue("?", fields[field]);
                     }
                     command.ExecuteNonQuery();
                 }
