@@ -279,8 +279,7 @@ namespace CCCSV2XML
                     }
                     // This checks args[0], not args[i], so the usage text is printed on every pass
                     // of the loop while the single argument is -h. With one argument that means
-                    // exactly once. Execution then continues and fails with the "-f not given"
-                    // error.
+                    // exactly once, and the run then ends.
                     if (args[0] == "-h" && args.Length == 1 && executemode == 1)
                     {
                         Console.WriteLine("使用方法 V3.0 R20180318 2018年度改訂対応版");
@@ -297,6 +296,7 @@ namespace CCCSV2XML
                         Console.WriteLine(" -r 生成するファイル名中の種別コードを指定したコード１桁に変更する（1:特定健診、4:その他の健診分)");
                         Console.WriteLine(" -u データディレクトリ(必須)");
                         Console.WriteLine(" -v モード 1(常に出力＝初期値） 2（エラーのないファイルだけ出力） 3（一切出力しないでレポートだけ作成）");
+                        return;
                     }
                     if (args[i] == "-f")
                     {

@@ -271,6 +271,8 @@ namespace CCCSV2XML
                             }
                         }
                     }
+                    // JOINするファイルがない場合(ファイルが1個など)は先頭ファイルだけを読む
+                    if (sqlFrom.Length == 0) sqlFrom = _fileTags[1];
                     // 先頭のKEY1_1を昇順に
                     sqlFrom = sqlFrom + " ORDER BY [1].KEY1_1";
 
@@ -421,16 +423,19 @@ namespace CCCSV2XML
                         catch
                         {
                             // Any exception while filling the pack skips output for this record.
-                            // It is logged only when a document already exists.
+                            // It is logged only when a document already exists. The shared pack is
+                            // cleared here too, so that this record's values do not carry into the
+                            // next one.
                             if (XmlDocument != null)
                             {
                                 XmlDocument.IncrementError();
                                 _procLogStream.WriteLine(GetFieldValue(reader, values, "KEY1_1") + ",決済情報の作成処理でエラーが発生した.");
                             }
+                            cdaHandler.GetPrnDataPack().Clean();
                             dataPackFailed = true;
                         }
 
-                        XmlDocument.GetError();
+                        if (XmlDocument != null) XmlDocument.GetError();
    
                         if (!dataPackFailed && hcPrnDataPack != null)
                         {
@@ -556,6 +561,10 @@ namespace CCCSV2XML
             }
             finally
             {
+                // The logs are closed here too, for a failure before the inner finally is reached,
+                // such as a missing template.
+                if (_procLogStream != null) _procLogStream.Close();
+                generateHcCC.ErrorLogHandler.Close();
                 if (mdbConnection != null)
                 {
                     mdbConnection.Close();

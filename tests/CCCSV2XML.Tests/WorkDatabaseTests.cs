@@ -32,6 +32,18 @@ namespace CCCSV2XML.Tests
         }
 
         [Fact]
+        public void ASingleFileIsReadWithoutAJoin()
+        {
+            using (Workspace ws = new Workspace())
+            {
+                ws.Write("defs/HcCC2XDTBL.csv", Header + "1,1,受診券整理番号,1\n1,1,健診機関番号,\n1,1,受診者保険者番号,\n1,1,請求金額,\n");
+                ws.Write("in/a.csv", "A2,1310000001,06130012,8000\nA1,1310000001,06130012,9000\n");
+                Assert.Contains("終了: 出力ファイル総数 = 2 ", ws.Run("-u", "in", "-d", "defs", "-O", "out", "-f", "a.csv"));
+                Assert.Contains("claimAmount=\"9000\"", Xml(ws, "A1"));
+            }
+        }
+
+        [Fact]
         public void SkippedLinesAreNotReadAndAQuotedFieldArrivesWhole()
         {
             using (Workspace ws = new Workspace())
