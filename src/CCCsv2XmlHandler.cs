@@ -287,7 +287,7 @@ namespace CCCSV2XML
 
                     CDADocument XmlDocument = null;
                     bool dataPackFailed;
-                    bool transformFailedCompletly;
+                    bool transformSucceededCompletely;
                     bool saved;
                     processingNumber = 1;
 
@@ -311,7 +311,7 @@ namespace CCCSV2XML
                         }
 
                         dataPackFailed = false;
-                        transformFailedCompletly = false;
+                        transformSucceededCompletely = false;
                         saved = false;
                         hcPrnDataPack = null;
                         try
@@ -473,7 +473,7 @@ namespace CCCSV2XML
                                     // XMLファイルを保存したかどうか
                                     if (XmlDocument.GetError() > 0)
                                     {
-                                        transformFailedCompletly = false;
+                                        transformSucceededCompletely = false;
                                         if (_CDAErrorLevelManager.Get() == CDAErrorLevelManager.OutputLevel.ERROR_AND)
                                         {
                                             saved = true;
@@ -487,26 +487,26 @@ namespace CCCSV2XML
                                     }
                                     else
                                     {
-                                        transformFailedCompletly = true;
+                                        transformSucceededCompletely = true;
                                         saved = true;
                                         _procLogStream.WriteLine(GetFieldValue(reader, values, "KEY1_1") + ",変換成功,ERROR数=" + XmlDocument.GetError());
                                     }
                                 }
                                 else
                                 {
-                                    transformFailedCompletly = false;
+                                    transformSucceededCompletely = false;
                                     saved = false;
                                 }
                                 if (saved) _savedFilesCounter++;
-                                if (saved && !transformFailedCompletly) _errorFilesCounter++;
+                                if (saved && !transformSucceededCompletely) _errorFilesCounter++;
                             }
                             catch (Exception)
                             {
-                                transformFailedCompletly = false;
+                                transformSucceededCompletely = false;
                                 saved = false;
                                 _procLogStream.WriteLine(GetFieldValue(reader, values, "KEY1_1") + ",決済データの作成処理でエラーが致命的エラーが発生した");
                                 if (saved) _savedFilesCounter++;
-                                if (saved && !transformFailedCompletly) _errorFilesCounter++;
+                                if (saved && !transformSucceededCompletely) _errorFilesCounter++;
                             }
 
                             try
