@@ -285,7 +285,7 @@ namespace CCCSV2XML
                     int nField = reader.GetSchemaTable().Rows.Count;
                     values = new object[nField];
 
-                    CDADocument XmlDocument = null;
+                    CDADocument cdaDocument = null;
                     bool dataPackFailed;
                     bool transformSucceededCompletely;
                     bool saved;
@@ -321,8 +321,8 @@ namespace CCCSV2XML
                             hcPrnDataPack = cdaHandler.GetPrnDataPack();
                             // Each record gets a fresh document from the template. The same data
                             // pack object is reused and cleared after each record.
-                            XmlDocument = new CDADocument(cdaHandler.GetTemplate());
-                            cdaHandler.SetTargetDocument(XmlDocument);
+                            cdaDocument = new CDADocument(cdaHandler.GetTemplate());
+                            cdaHandler.SetTargetDocument(cdaDocument);
 
                             generateHcCC.ErrorLogHandler.SetErrorKey1(GetFieldValue(reader, values, "KEY1_1"));
                             // The error log is keyed by KEY1_1 and a six-digit sequence, e.g. 42
@@ -426,16 +426,16 @@ namespace CCCSV2XML
                             // It is logged only when a document already exists. The shared pack is
                             // cleared here too, so that this record's values do not carry into the
                             // next one.
-                            if (XmlDocument != null)
+                            if (cdaDocument != null)
                             {
-                                XmlDocument.IncrementError();
+                                cdaDocument.IncrementError();
                                 _procLogStream.WriteLine(GetFieldValue(reader, values, "KEY1_1") + ",決済情報の作成処理でエラーが発生した.");
                             }
                             cdaHandler.GetPrnDataPack().Clean();
                             dataPackFailed = true;
                         }
 
-                        if (XmlDocument != null) XmlDocument.GetError();
+                        if (cdaDocument != null) cdaDocument.GetError();
    
                         if (!dataPackFailed && hcPrnDataPack != null)
                         {
@@ -459,7 +459,7 @@ namespace CCCSV2XML
                                 // The sequence advances only for records whose pack was built. A
                                 // failed record shares its number with the next one.
                                 processingNumber++;
-                                if (XmlDocument != null)
+                                if (cdaDocument != null)
                                 {
                                     //  XMLファイルの出力
                                     cdaHandler.write(Path.Combine(_userOutputDirectoryPath, "HcCC", outFile), "", _CDAErrorLevelManager.Get());
@@ -468,28 +468,28 @@ namespace CCCSV2XML
                                 // A document with errors is kept only at the ERROR_AND output
                                 // level. A saved file that has errors is counted both as saved and
                                 // as an error file.
-                                if (XmlDocument != null)
+                                if (cdaDocument != null)
                                 {
                                     // XMLファイルを保存したかどうか
-                                    if (XmlDocument.GetError() > 0)
+                                    if (cdaDocument.GetError() > 0)
                                     {
                                         transformSucceededCompletely = false;
                                         if (_CDAErrorLevelManager.Get() == CDAErrorLevelManager.OutputLevel.ERROR_AND)
                                         {
                                             saved = true;
-                                            _procLogStream.WriteLine(GetFieldValue(reader, values, "KEY1_1") + ",決済データの作成処理でエラーが発生したが保存した,ERROR数=" + XmlDocument.GetError());
+                                            _procLogStream.WriteLine(GetFieldValue(reader, values, "KEY1_1") + ",決済データの作成処理でエラーが発生したが保存した,ERROR数=" + cdaDocument.GetError());
                                         }
                                         else
                                         {
                                             saved = false;
-                                            _procLogStream.WriteLine(GetFieldValue(reader, values, "KEY1_1") + ",決済データの作成処理でエラーが発生し保存されなかった,ERROR数=" + XmlDocument.GetError());
+                                            _procLogStream.WriteLine(GetFieldValue(reader, values, "KEY1_1") + ",決済データの作成処理でエラーが発生し保存されなかった,ERROR数=" + cdaDocument.GetError());
                                         }
                                     }
                                     else
                                     {
                                         transformSucceededCompletely = true;
                                         saved = true;
-                                        _procLogStream.WriteLine(GetFieldValue(reader, values, "KEY1_1") + ",変換成功,ERROR数=" + XmlDocument.GetError());
+                                        _procLogStream.WriteLine(GetFieldValue(reader, values, "KEY1_1") + ",変換成功,ERROR数=" + cdaDocument.GetError());
                                     }
                                 }
                                 else
@@ -514,7 +514,7 @@ namespace CCCSV2XML
                                 // The shared pack must be cleared so that values from this record
                                 // do not carry into the next one.
                                 cdaHandler.GetPrnDataPack().Clean();
-                                XmlDocument = null;
+                                cdaDocument = null;
                             }
                             catch
                             {
