@@ -88,7 +88,7 @@ namespace CCCSV2XML
             return _errorMessage;
         }
 
-        public void SetSectoinList(CHSectionInfo.SectionType[] secList)
+        public void SetSectionList(CHSectionInfo.SectionType[] secList)
         {
             // Exactly ten entries are copied, so secList must hold at least ten. A shorter array
             // throws IndexOutOfRangeException.
