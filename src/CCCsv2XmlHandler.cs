@@ -41,7 +41,7 @@ namespace CCCSV2XML
         /// The log path defaults to log.txt in the user output directory until SetLog replaces the
         /// file name. Both counters start at zero.
         /// </summary>
-        public CCCsv2XmlHandler(string systemEnvDir, string userDataDir, string userDefinitionPath,
+        public CCCsv2XmlHandler(string systemEnvDir, string userOutputDir, string userDefinitionPath,
             Csv2xmlDefTable defTable,
             CDAErrorLevelManager.OutputLevel eol)
         {
@@ -53,7 +53,7 @@ namespace CCCSV2XML
             _otherKenshinCodeCount = defTable.GetOtherKenshinCodeCount();
             _otherKenshinUnitCount = defTable.GetOtherKenshinUnitCount();
             _systemEnvDirectoryPath = systemEnvDir;
-            _userOutputDirectoryPath = userDataDir;
+            _userOutputDirectoryPath = userOutputDir;
             _userDefinitionPath = userDefinitionPath;
             _logFilePath = Path.Combine(_userOutputDirectoryPath, "log.txt");
             _CDAErrorLevelManager = new CDAErrorLevelManager();
