@@ -34,9 +34,9 @@ namespace CCCSV2XML
             String arg_configXDTFile = "HcCC2XDTBL.csv";              // 固定ファイル名から arg -c で来たときはここをセットして変える
 
             String arg_organization_id = "";                          // arg -i で最終セット
-            String arg_user_data_dir = "";                            // arg -d
+            String arg_user_define_dir = "";                          // arg -d
             String arg_user_input_dir = "";                           // arg -u
-            String arg_user_define_dir = "";                          // arg -e
+            String arg_system_define_dir = "";                        // arg -e
             String arg_user_output_dir = "";                          // arg -o
             int nFN = 0;                                              // 処理対象のファイル個数
             int max_lines = 1000;
@@ -162,9 +162,9 @@ namespace CCCSV2XML
                     {
                         if (i + 1 < args.Length)
                         {
-                            arg_user_data_dir = args[i + 1];
+                            arg_user_define_dir = args[i + 1];
 
-                            if (!wNetUse.DirectoryExists(arg_user_data_dir))
+                            if (!wNetUse.DirectoryExists(arg_user_define_dir))
                             {
                                 throw new Exception("-d 指定したディレクトリは存在していません");
                             }
@@ -189,9 +189,9 @@ namespace CCCSV2XML
                     {
                         if (i + 1 < args.Length)
                         {
-                            arg_user_define_dir = args[i + 1];
+                            arg_system_define_dir = args[i + 1];
 
-                            if (!wNetUse.DirectoryExists(arg_user_define_dir))
+                            if (!wNetUse.DirectoryExists(arg_system_define_dir))
                             {
                                 throw new Exception("-e 指定したディレクトリは存在していません");
                             }
@@ -359,8 +359,8 @@ namespace CCCSV2XML
 
                 // The default system definition directory is resolved against the executable's
                 // folder; the other defaults use the current directory.
-                if (arg_user_define_dir == "") SystemArrangeInstructorFilesDir = Path.Combine(Application.StartupPath, SystemArrangeInstructorFilesDir);
-                else SystemArrangeInstructorFilesDir = arg_user_define_dir;
+                if (arg_system_define_dir == "") SystemArrangeInstructorFilesDir = Path.Combine(Application.StartupPath, SystemArrangeInstructorFilesDir);
+                else SystemArrangeInstructorFilesDir = arg_system_define_dir;
                 if (!wNetUse.DirectoryExists(SystemArrangeInstructorFilesDir))
                 {
                     throw new Exception("システム定義情報が存在すべき" + SystemArrangeInstructorFilesDir + " ディレクトリが存在しません.");
@@ -368,8 +368,8 @@ namespace CCCSV2XML
 
                 if (arg_user_input_dir == "") UserInputCSVFilesDir = Path.Combine(Directory.GetCurrentDirectory(), UserInputCSVFilesDir);
                 else UserInputCSVFilesDir = arg_user_input_dir;
-                if (arg_user_data_dir == "") UserArrangeInstructorFilesDir = Path.Combine(Directory.GetCurrentDirectory(), UserArrangeInstructorFilesDir);
-                else UserArrangeInstructorFilesDir = arg_user_data_dir;
+                if (arg_user_define_dir == "") UserArrangeInstructorFilesDir = Path.Combine(Directory.GetCurrentDirectory(), UserArrangeInstructorFilesDir);
+                else UserArrangeInstructorFilesDir = arg_user_define_dir;
 
                 for (int j = 0; j < nFN; j++)
                 {
