@@ -45,7 +45,7 @@ namespace CCCSV2XML
             String[] tarFilenames           = new String[10];
             // Skip counts parallel tarFilenames by index; they stay 0 unless a file is given as
             // name=count.
-            int[] skipLinesAtTLFilenames  = new int[10];  /* 0 */
+            int[] skipLinesAtTarFilenames  = new int[10];  /* 0 */
             String RecentMessage = "";
             int     recentOutfileNum = 0;
             int     recentErrorOutfileNum = 0;
@@ -315,13 +315,13 @@ namespace CCCSV2XML
                                 // parts are ignored and the skip count stays 0.
                                 string[] sa = args[j].Split('=');
                                 tarFilenames[nFN] = sa[0];
-                                skipLinesAtTLFilenames[nFN] = 0;
+                                skipLinesAtTarFilenames[nFN] = 0;
                                 if (sa.Length == 2)
                                 {
                                     int skipLines;
                                     if (int.TryParse(sa[1], out skipLines))
                                     {
-                                        skipLinesAtTLFilenames[nFN] = skipLines;
+                                        skipLinesAtTarFilenames[nFN] = skipLines;
                                     }
                                     else
                                     {
@@ -401,7 +401,7 @@ namespace CCCSV2XML
                 // declares; on a mismatch only a message is shown and nothing is converted.
                 if (nFN == myCsv2xmlDefTable.GetNumberFiles())
                 {
-                    mMDBTable = new MDBTable(UserOutputXMLFilesDir, myCsv2xmlDefTable, UserInputCSVFilesDir, tarFilenames, skipLinesAtTLFilenames);
+                    mMDBTable = new MDBTable(UserOutputXMLFilesDir, myCsv2xmlDefTable, UserInputCSVFilesDir, tarFilenames, skipLinesAtTarFilenames);
 
                     try
                     {
