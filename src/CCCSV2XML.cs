@@ -275,7 +275,7 @@ namespace CCCSV2XML
                     }
                     if (args[i] == "-a")
                     {
-                        cleanworkdir = ( false );
+                        cleanworkdir = false;
                     }
                     // This checks args[0], not args[i], so the usage text is printed on every pass
                     // of the loop while the single argument is -h. With one argument that means
@@ -487,8 +487,7 @@ namespace CCCSV2XML
                 }
                 else if (executemode == 2)
                 {
-                    String bak = e.Message;
-                    MessageBox.Show(bak, "エラー終了。出力ファイル総数 = " + recentOutfileNum.ToString() + " （うちエラーのある出力ファイ数 = " + recentErrorOutfileNum.ToString() + "）", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show(e.Message, "エラー終了。出力ファイル総数 = " + recentOutfileNum.ToString() + " （うちエラーのある出力ファイ数 = " + recentErrorOutfileNum.ToString() + "）", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
             finally

@@ -160,7 +160,7 @@ namespace CCCSV2XML
 
             try
             {
-                flag = (Directory.Exists(dir));
+                flag = Directory.Exists(dir);
             }
             catch
             {
