@@ -145,7 +145,7 @@ namespace CCCSV2XML
 
             // Null password and user name make Windows use the current user's default credentials.
             // The return value is a Win32 error code, with 0 meaning success.
-            return WNetAddConnection2_A(ref nr, null, null, 0);
+            return WNetAddConnection2(ref nr, null, null, 0);
 
         }
 
@@ -176,7 +176,7 @@ namespace CCCSV2XML
 
 
         [DllImport("mpr.dll", EntryPoint = "WNetAddConnection2", CharSet = CharSet.Auto)]
-		private static extern int WNetAddConnection2_A(ref NETRESOURCE netResource,string password,string username,int flags);
+		private static extern int WNetAddConnection2(ref NETRESOURCE netResource,string password,string username,int flags);
 
 
         /// <summary>
